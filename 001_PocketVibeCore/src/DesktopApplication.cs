@@ -1,0 +1,3 @@
+namespace PocketVibe.Core;
+
+public sealed record DesktopApplication(string Id, string Name, string Process);
