@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace PocketVibe.Core;
 
 public sealed class ConnectionStatus
@@ -32,6 +34,21 @@ public sealed class ConnectionStatus
     public string Relay { get; private set; } = "Connecting to your iPhone…";
 
     private bool Available(PairedPhone phone) => !disconnectedPhones.Contains(phone.Id);
+
+    public void Apply(JsonElement status)
+    {
+        bool? Flag(string name) => status.TryGetProperty(name, out var value) && value.ValueKind is JsonValueKind.True or JsonValueKind.False ? value.GetBoolean() : null;
+        string? Text(string name) => status.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+        AccessActive = Flag("accessActive");
+        DesktopConnected = Flag("desktopConnected") == true;
+        DesktopSession = Text("desktopSession");
+        RelayConnected = Flag("relayConnected") == true;
+        Phones = PairedPhone.ReadRoster(status)?.Where(Available).ToArray();
+        Paired = Phones is null ? Flag("paired") : Phones.Count > 0;
+        PhonePresenceKnown = Flag("phonePresenceKnown") == true;
+        Desktop = Text("desktop") ?? Desktop;
+        Relay = Text("relay") ?? Relay;
+    }
 
     public void Stop()
     {
