@@ -11,8 +11,8 @@ public sealed class Activation(HttpClient client, IPairingStore store)
     private readonly IPairingStore store = store;
 
     public const string Production = "https://relay.example";
-    public const string LegacySandbox = "https://legacy-sandbox-relay.example";
-    public const string Sandbox = "https://sandbox-relay.example";
+    public const string LegacySandbox = "https://legacy-relay-sandbox.example";
+    public const string Sandbox = "https://relay-sandbox.example";
 
     public static string Normalize(string code) => string.Concat(code.Where(c => !char.IsWhiteSpace(c) && c != '-')).ToUpperInvariant();
 
