@@ -1,0 +1,33 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using PocketVibe.Core;
+using PocketVibe.Stubs;
+
+namespace PocketVibe.Tests;
+
+public static class Stubs
+{
+    private static readonly Lazy<Uri> relay = new(() =>
+    {
+        var app = RelayService.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
+        app.StartAsync().GetAwaiter().GetResult();
+        return new Uri(app.Urls.First());
+    });
+
+    public static Uri Relay => relay.Value;
+
+    public static HttpClient Client() => new(new RelayRedirect(Relay, "relay.example", "relay-sandbox.example"));
+
+    public static async Task<JsonElement> Phone(this HttpClient client, string relay, string route, object body)
+    {
+        using var response = await client.PostAsJsonAsync($"{relay}/iphone/{route}", body);
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    public static async Task<Configuration> Activated(this HttpClient client, SecureStore store, string relay = Activation.Production)
+    {
+        var code = (await client.Phone(relay, "codes", new { })).GetProperty("code").GetString()!;
+        return await new Activation(client, store).ActivateAsync(code, "PC", "C:\\Users\\me\\.codex");
+    }
+}
