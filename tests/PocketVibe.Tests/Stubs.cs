@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Text.Json;
 using PocketVibe.Core;
@@ -5,8 +6,21 @@ using PocketVibe.Stubs;
 
 namespace PocketVibe.Tests;
 
+[CollectionDefinition("processes", DisableParallelization = true)]
+public class Processes;
+
 public static class Stubs
 {
+    public static string Desktop => Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "Codex.exe" : "Codex");
+
+    public static Process StartDesktop() => Process.Start(Desktop)!;
+
+    public static async Task<T> Eventually<T>(Func<T> read, Func<T, bool> done, int seconds = 20)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(seconds); ; await Task.Delay(100))
+            if (read() is var value && done(value) || DateTime.UtcNow > deadline) return value;
+    }
+
     private static readonly Lazy<Uri> relay = new(() =>
     {
         var app = RelayService.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
