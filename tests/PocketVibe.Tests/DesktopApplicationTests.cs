@@ -10,7 +10,7 @@ public class DesktopApplicationTests
     {
         var desktop = new WindowsDesktopApplication();
         Assert.Throws<InvalidOperationException>(desktop.Inspect);
-        using var process = Stubs.StartDesktop();
+        using var stub = Stubs.StartDesktop();
         var running = await Stubs.Eventually(() => { try { return desktop.Inspect(); } catch (InvalidOperationException) { return null; } }, app => app is not null);
         Assert.Equal(new DesktopApplication(Stubs.Desktop, "Codex", running!.Process), running);
         desktop.Quit(running, force: true);
@@ -20,7 +20,5 @@ public class DesktopApplicationTests
         var launched = await Stubs.Eventually(desktop.Inspect, app => app.Process is not null);
         Assert.Equal(Stubs.Desktop, launched.Id);
         Assert.NotEqual(running.Process, launched.Process);
-        desktop.Quit(launched, force: true);
-        await Stubs.Eventually(desktop.Inspect, app => app.Process is null);
     }
 }

@@ -13,7 +13,22 @@ public static class Stubs
 {
     public static string Desktop => Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "Codex.exe" : "Codex");
 
-    public static Process StartDesktop() => Process.Start(Desktop)!;
+    public sealed class DesktopStub : IDisposable
+    {
+        public int Id { get; } = Process.Start(Desktop)!.Id;
+        public void Dispose() { foreach (var process in Process.GetProcessesByName("Codex")) process.Kill(); }
+    }
+
+    public static DesktopStub StartDesktop() => new();
+
+    public static CompanionProcess StartCompanion(this SecureStore store, Configuration configuration)
+    {
+        Environment.SetEnvironmentVariable("POCKETVIBE_RELAY", Relay.ToString());
+        Environment.SetEnvironmentVariable("POCKETVIBE_REQUESTS", store.DirectoryPath);
+        var companion = new CompanionProcess(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "PocketVibe.Server.exe" : "PocketVibe.Server"));
+        companion.Start(configuration, store.DirectoryPath);
+        return companion;
+    }
 
     public static async Task<T> Eventually<T>(Func<T> read, Func<T, bool> done, int seconds = 20)
     {
