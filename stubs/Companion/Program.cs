@@ -17,7 +17,11 @@ var desktop = new WindowsDesktopApplication();
 _ = Task.Run(() =>
 {
     while (Console.ReadLine() is { } reply)
-        File.WriteAllText(Path.Combine(requests!, JsonDocument.Parse(reply).RootElement.GetProperty("id").GetString() + ".reply"), reply);
+    {
+        var path = Path.Combine(requests!, JsonDocument.Parse(reply).RootElement.GetProperty("id").GetString() + ".reply");
+        File.WriteAllText(path + ".tmp", reply);
+        File.Move(path + ".tmp", path);
+    }
     Environment.Exit(0);
 });
 
