@@ -30,6 +30,16 @@ public static class Stubs
         return companion;
     }
 
+    public static async Task<JsonElement> Request(this SecureStore store, string method, object parameters)
+    {
+        var id = Guid.NewGuid().ToString();
+        var path = Path.Combine(store.DirectoryPath, id);
+        File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(new { id, method, @params = parameters }));
+        File.Move(path + ".tmp", path + ".request");
+        await Eventually(() => File.Exists(path + ".reply"), exists => exists);
+        return JsonDocument.Parse(File.ReadAllText(path + ".reply")).RootElement;
+    }
+
     public static async Task<T> Eventually<T>(Func<T> read, Func<T, bool> done, int seconds = 20)
     {
         for (var deadline = DateTime.UtcNow.AddSeconds(seconds); ; await Task.Delay(100))
