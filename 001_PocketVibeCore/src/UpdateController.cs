@@ -34,6 +34,7 @@ public sealed class WindowsUpdateBackend : UpdateManager, IWindowsUpdateBackend
 {
     private SignedUpdateSource source = null!;
     private UpdateInfo? update;
+    public WindowsUpdateBackend(SignedUpdateSource source, Velopack.Locators.IVelopackLocator? locator = null) : base(source, null, locator) => this.source = source;
 
     public bool Ready => IsInstalled;
     public async Task<WindowsRelease?> Check(int? clientBuild, int? targetBuild)
