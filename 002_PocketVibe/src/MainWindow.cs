@@ -79,7 +79,7 @@ public partial class MainWindow
         updates.Changed += () => Dispatcher.BeginInvoke(Refresh);
         try
         {
-            restarts = new ApplicationRestarts(this.companion, store, () => updates.State.Phase == "installing",
+            restarts = new ApplicationRestarts(this.companion, store, () => updates.State.Phase != "installing",
                 () => Dispatcher.InvokeAsync(() => updates.RestartServer(Quit)).Task, restartDesktop, restartTime);
             restarts.Changed += () => Dispatcher.BeginInvoke(Refresh);
         }
