@@ -28,13 +28,13 @@ public class ApplicationRestartsTests
     }
 
     [Fact]
-    public void AServerRestartIsScheduledBlocksTheDesktopAndFailsIfThisProcessSurvives()
+    public async Task AServerRestartIsScheduledBlocksTheDesktopAndFailsIfThisProcessSurvives()
     {
         var scheduled = new TaskCompletionSource();
         var restarts = new ApplicationRestarts(new CompanionProcess(), store, () => true, () => { scheduled.SetResult(); return new TaskCompletionSource().Task; });
         Assert.Equal("Restart status changed. Refresh it before trying again.", restarts.Request("serverRestart", "stale", false).Error);
         Assert.True(restarts.Request("serverRestart", restarts.Server.State.Revision, false).Ok);
-        Assert.True(scheduled.Task.Wait(5000));
+        await scheduled.Task.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal("starting", restarts.Server.State.Phase);
         Assert.Equal("Another app restart is in progress. Wait for it to finish.", restarts.Request("desktopRestart", restarts.Desktop.State.Revision, false).Error);
         var reopened = new ApplicationRestarts(new CompanionProcess(), store, () => true, () => Task.CompletedTask);
