@@ -90,7 +90,8 @@ public class RelayJobsTests
         var relay = new RelayAdmin(client, configuration);
         var code = await relay.Pair();
         var invitation = DeviceInvitation.Create(configuration, store.Identity(), code);
-        Assert.Equal("sandbox", invitation.Environment);
+        Assert.Equal(("sandbox", "S"), (invitation.Environment, code.Code[..1]));
+        invitation.Validate();
         var phone = await client.Phone(Activation.Sandbox, "pair", new { hostId = invitation.HostId, pairingCode = invitation.PairingCode, name = "iPhone" });
         var cancelled = await relay.Pair();
         await relay.Cancel(cancelled);
