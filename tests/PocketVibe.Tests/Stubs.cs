@@ -11,7 +11,9 @@ public class Processes;
 
 public static class Stubs
 {
-    public static string Desktop => Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "Codex.exe" : "Codex");
+    private static string Executable(string name) => Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? name + ".exe" : name);
+
+    public static string Desktop => Executable("Codex");
 
     public sealed class DesktopStub : IDisposable
     {
@@ -25,7 +27,7 @@ public static class Stubs
     {
         Environment.SetEnvironmentVariable("POCKETVIBE_RELAY", Relay.ToString());
         Environment.SetEnvironmentVariable("POCKETVIBE_REQUESTS", store.DirectoryPath);
-        var companion = new CompanionProcess(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "PocketVibe.Server.exe" : "PocketVibe.Server"));
+        var companion = new CompanionProcess(Executable("PocketVibe.Server"));
         companion.Start(configuration, store.DirectoryPath);
         return companion;
     }
