@@ -56,7 +56,8 @@ public sealed class CompanionProcess(string? path = null) : IDisposable
                     if (message.TryGetProperty("method", out var method))
                     {
                         if (handlers.TryGetValue(method.GetString() ?? "", out var handler))
-                            started.StandardInput.WriteLine(JsonSerializer.Serialize(handler(message), UpdateJson.Options));
+                            try { started.StandardInput.WriteLine(JsonSerializer.Serialize(handler(message), UpdateJson.Options)); }
+                            catch (Exception error) when (error is not IOException) { }
                         continue;
                     }
                     lock (gate)

@@ -44,4 +44,18 @@ public class CompanionProcessTests
         Assert.Null(await Stubs.Eventually(() => companion.Failure, failure => failure is null));
         Assert.True(companion.Status.RelayConnected);
     }
+
+    [Fact]
+    public async Task ARequestItsHandlerCannotTakeIsPassedOverAndLaterRequestsAreAnswered()
+    {
+        using var companion = store.StartCompanion(await client.Activated(store));
+        using var restarts = new ApplicationRestarts(companion, store, () => true, () => Task.CompletedTask);
+        var unanswerable = Path.Combine(store.DirectoryPath, "no-params");
+        File.WriteAllText(unanswerable + ".tmp", """{"id":"no-params","method":"desktopRestart"}""");
+        File.Move(unanswerable + ".tmp", unanswerable + ".request");
+        await Stubs.Eventually(() => File.Exists(unanswerable + ".request"), exists => !exists);
+
+        var reply = await store.Request("serverRestart", new { action = "status", createdAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() });
+        Assert.True(reply.GetProperty("ok").GetBoolean());
+    }
 }
