@@ -50,9 +50,7 @@ public class CompanionProcessTests
     {
         using var companion = store.StartCompanion(await client.Activated(store));
         using var restarts = new ApplicationRestarts(companion, store, () => true, () => Task.CompletedTask);
-        var unanswerable = Path.Combine(store.DirectoryPath, "no-params");
-        File.WriteAllText(unanswerable + ".tmp", """{"id":"no-params","method":"desktopRestart"}""");
-        File.Move(unanswerable + ".tmp", unanswerable + ".request");
+        var unanswerable = store.Send("no-params", """{"id":"no-params","method":"desktopRestart"}""");
         await Stubs.Eventually(() => File.Exists(unanswerable + ".request"), exists => !exists);
 
         var reply = await store.Request("serverRestart", new { action = "status", createdAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() });

@@ -32,12 +32,18 @@ public static class Stubs
         return companion;
     }
 
+    public static string Send(this SecureStore store, string id, string request)
+    {
+        var path = Path.Combine(store.DirectoryPath, id);
+        File.WriteAllText(path + ".tmp", request);
+        File.Move(path + ".tmp", path + ".request");
+        return path;
+    }
+
     public static async Task<JsonElement> Request(this SecureStore store, string method, object parameters)
     {
         var id = Guid.NewGuid().ToString();
-        var path = Path.Combine(store.DirectoryPath, id);
-        File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(new { id, method, @params = parameters }));
-        File.Move(path + ".tmp", path + ".request");
+        var path = store.Send(id, JsonSerializer.Serialize(new { id, method, @params = parameters }));
         await Eventually(() => File.Exists(path + ".reply"), exists => exists);
         return JsonDocument.Parse(File.ReadAllText(path + ".reply")).RootElement;
     }
