@@ -57,7 +57,11 @@ public sealed class CompanionProcess(string? path = null) : IDisposable
                     {
                         if (handlers.TryGetValue(method.GetString() ?? "", out var handler))
                             try { started.StandardInput.WriteLine(JsonSerializer.Serialize(handler(message), UpdateJson.Options)); }
-                            catch (Exception error) when (error is not IOException) { }
+                            catch (Exception error) when (error is not IOException)
+                            {
+                                var reply = new { id = message.TryGetProperty("id", out var id) ? id.ToString() : null, ok = false, error = error.Message };
+                                started.StandardInput.WriteLine(JsonSerializer.Serialize(reply, UpdateJson.Options));
+                            }
                         continue;
                     }
                     lock (gate)

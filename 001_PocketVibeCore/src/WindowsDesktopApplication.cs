@@ -8,7 +8,13 @@ public sealed class WindowsDesktopApplication : IDesktopApplicationControl
 
     private static string Identity(Process process) => $"{process.Id}:{process.StartTime.ToUniversalTime().Ticks}";
 
-    private static Process? Main(string name) => Process.GetProcessesByName(name).Where(process => !process.HasExited).OrderBy(process => process.StartTime).FirstOrDefault();
+    private static Process? Main(string name)
+    {
+        var processes = Process.GetProcessesByName(name);
+        var main = processes.Where(process => !process.HasExited).OrderBy(process => process.StartTime).FirstOrDefault();
+        foreach (var other in processes) if (other != main) other.Dispose();
+        return main;
+    }
 
     public DesktopApplication Inspect()
     {

@@ -46,7 +46,7 @@ public class CompanionProcessTests
     }
 
     [Fact]
-    public async Task ARequestItsHandlerCannotTakeIsPassedOverAndLaterRequestsAreAnswered()
+    public async Task ARequestItsHandlerCannotTakeIsRefusedAndLaterRequestsAreAnswered()
     {
         using var companion = store.StartCompanion(await client.Activated(store));
         using var restarts = new ApplicationRestarts(companion, store, () => true, () => Task.CompletedTask);
