@@ -475,7 +475,7 @@ public partial class MainWindow
         }
         catch
         {
-            LoginOption.IsChecked = false;
+            LoginOption.IsChecked = LoginOption.IsChecked != true;
             ErrorText.Text = "Windows could not change login startup. Check your organization's settings and retry.";
         }
     }
@@ -668,7 +668,7 @@ public partial class MainWindow
     private void LinkClick(object sender, RoutedEventArgs e)
     {
         if (sender is not System.Windows.Controls.Button { Tag: string url } || !url.StartsWith("https://remote.example/", StringComparison.Ordinal)) return;
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose(); }
         catch { ErrorText.Text = "The browser could not open. Visit remote.example for help."; }
     }
 
