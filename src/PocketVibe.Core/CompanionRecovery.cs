@@ -46,3 +46,14 @@ public sealed class CompanionRecovery
     private long started, heartbeat, checkedAt, retryAt;
     private int failures;
 }
+
+/// <summary>Which local GUI desktop is safe and needed for a requested item.</summary>
+public enum CompanionRecoveryAction
+{
+    /// <summary>The selected desktop is already visible.</summary>
+    None,
+    /// <summary>The selected logged-in desktop is stopped, but no other GUI occupies the kiosk.</summary>
+    Start,
+    /// <summary>Another GUI occupies the shared kiosk; stop only that one.</summary>
+    Terminate
+}

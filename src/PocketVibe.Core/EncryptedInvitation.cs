@@ -67,3 +67,33 @@ public sealed record EncryptionIdentity(string CertificatePEM, string PrivateKey
         } catch { cert.Dispose(); throw; }
     }
 }
+
+public sealed record ConnectionTicket(string Id, string Key);
+
+public sealed record EncryptedInvitation(int Version, string Certificate, string Secret, long ExpiresAt, ConnectionTicket Production, ConnectionTicket Sandbox)
+{
+    public static string RandomSecret() => Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+
+    public static EncryptedInvitation Create(string certificate, DateTimeOffset? now = null) =>
+        new(1, certificate, RandomSecret(), (now ?? DateTimeOffset.UtcNow).AddMinutes(10).ToUnixTimeMilliseconds(), new(RandomSecret(), RandomSecret()), new(RandomSecret(), RandomSecret()));
+
+    public void Validate(DateTimeOffset? now = null)
+    {
+        var current = (now ?? DateTimeOffset.UtcNow).ToUnixTimeMilliseconds();
+        if (Version != 1 || !Hex(Certificate) || !Hex(Secret) || ExpiresAt <= current || ExpiresAt > current + 600_000 || Production is null || Sandbox is null || !Hex(Production.Id) || !Hex(Production.Key) || !Hex(Sandbox.Id) || !Hex(Sandbox.Key) || Production.Id == Sandbox.Id || Production.Key == Sandbox.Key) throw new InvalidDataException("This QR code is invalid or expired. Show a new code and scan again.");
+    }
+
+    public ConnectionTicket Ticket(string environment) => environment switch { "production" => Production, "sandbox" => Sandbox, _ => throw new InvalidDataException("The connection environment is invalid.") };
+    [JsonIgnore] public string Url { get { Validate(); return Encode("connect", this); } }
+
+    public DeviceInvitation Device(string environment, string hostId, string pairingCode)
+    {
+        Validate();
+        var invitation = new DeviceInvitation(1, environment, hostId, Certificate, Secret, ExpiresAt, pairingCode);
+        invitation.Validate();
+        return invitation;
+    }
+
+    internal static bool Hex(string? value) => value is not null && Regex.IsMatch(value, @"\A[a-f0-9]{64}\z");
+    internal static string Encode<T>(string kind, T value) => "pocket-vibe://" + kind + "?data=" + Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(value, Activation.JsonOptions)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+}
