@@ -1,7 +1,3 @@
-using System;
-using System.Text.Json;
-using System.Text.Json.Serialization.Metadata;
-
 namespace PocketVibe.Core;
 
 public sealed record ApplicationRestartState(

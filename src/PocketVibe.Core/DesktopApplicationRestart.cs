@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace PocketVibe.Core;
 
 public sealed class DesktopApplicationRestart : IDisposable

@@ -1,12 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Buffers.Binary;
-using System.IO.Compression;
-using System.Net.Security;
-using System.Net.WebSockets;
-using System.Text.Json;
-using Velopack;
 
 namespace PocketVibe.Core;
 

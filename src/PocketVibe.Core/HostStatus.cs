@@ -1,4 +1,3 @@
-#nullable enable
 namespace PocketVibe.Core;
 
 public sealed record HostStatus(bool Online, bool? Paired, IReadOnlyList<PairedPhone>? Phones = null);

@@ -1,5 +1,3 @@
-using System.Security.Principal;
-using System.Net.Http.Json;
 namespace PocketVibe.Core;
 
 /// <summary>The shared pending-invite change plus an outstanding request signaled before its TCP response.</summary>

@@ -1,10 +1,3 @@
-using System.Text.Json;
-using System.Security.Cryptography;
-using System.Net.Http.Json;
-using System.IO.Compression;
-using System.Net.Http.Headers;
-using Velopack;
-
 namespace PocketVibe.Core;
 /// <summary>Windows binary updates through the digest-verifying Velopack channel.</summary>
 public interface IWindowsUpdateBackend

@@ -1,10 +1,7 @@
-using System.IO;
-using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Velopack;
-using Velopack.Locators;
 using Velopack.Logging;
 using Velopack.Sources;
 

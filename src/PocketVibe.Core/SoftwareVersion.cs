@@ -1,21 +1,5 @@
-using System;
-using System.Buffers;
-using System.Collections.Concurrent;
-using System.IO;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.NetworkInformation;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Text.Json.Serialization.Metadata;
 using System.Text.RegularExpressions;
-using System.Security.Principal;
-using Velopack;
-using Velopack.Sources;
-using PocketVibe.Core;
 
 namespace PocketVibe.Core;
 

@@ -1,8 +1,4 @@
 using System.Text.Json;
-using System.Security.Cryptography;
-using System.Net.Http.Json;
-using System.IO.Compression;
-using System.Net.Http.Headers;
 using Velopack;
 namespace PocketVibe.Core;
 /// <summary>The durable in-flight update record shared by Windows and macOS.</summary>

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using PocketVibe.Core;
 
 namespace PocketVibe.Tests;
