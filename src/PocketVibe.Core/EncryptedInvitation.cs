@@ -9,7 +9,7 @@ namespace PocketVibe.Core;
 
 public sealed record DeviceInvitation(int Version, string Environment, string HostId, string Certificate, string Secret, long ExpiresAt, string PairingCode) {
     public static DeviceInvitation Create(Configuration configuration, EncryptionIdentity identity, PairingCode code) {
-        var environment = configuration.RelayURL == "https://relay-sandbox.example" ? "sandbox" : "production";
+        var environment = configuration.RelayURL == Activation.Sandbox ? "sandbox" : "production";
         return new(1, environment, configuration.HostId, identity.Fingerprint, EncryptedInvitation.RandomSecret(),
             Math.Min(code.ExpiresAt.ToUnixTimeMilliseconds(), DateTimeOffset.UtcNow.AddMinutes(10).ToUnixTimeMilliseconds()), code.Code);
     }

@@ -4,14 +4,14 @@ using System.Text.RegularExpressions;
 namespace PocketVibe.Core;
 
 public sealed record Configuration(string RelayURL, string MacToken, string CodexHome) {
-    public Configuration Migrate() => RelayURL == "https://legacy-relay-sandbox.example"
-        ? this with { RelayURL = "https://relay-sandbox.example" } : this;
+    public Configuration Migrate() => RelayURL == Activation.LegacySandbox
+        ? this with { RelayURL = Activation.Sandbox } : this;
 
     [JsonIgnore]
     public string HostId => MacToken.Split('_')[1];
 
     public void Validate() {
-        if (RelayURL is not ("https://relay.example" or "https://relay-sandbox.example") ||
+        if (RelayURL is not (Activation.Production or Activation.Sandbox) ||
             !Regex.IsMatch(MacToken ?? "", "\\AM_[a-f0-9]{32}_[a-f0-9]{32}_[a-f0-9]{64}\\z") ||
             !Regex.IsMatch(CodexHome ?? "", "\\A[a-zA-Z]:[\\\\/]") ||
             CodexHome[2..].Contains(':')) throw new InvalidDataException("The saved pairing is invalid.");

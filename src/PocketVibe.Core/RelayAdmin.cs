@@ -30,14 +30,14 @@ public sealed class RelayAdmin(HttpClient client, Configuration configuration)
     {
         const string alphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
         var value = string.Concat(Enumerable.Range(0, 12).Select(_ => alphabet[RandomNumberGenerator.GetInt32(alphabet.Length)]));
-        return new(settings.RelayURL == "https://relay-sandbox.example" ? "S" + value : value, DateTimeOffset.UtcNow.AddHours(23));
+        return new(settings.RelayURL == Activation.Sandbox ? "S" + value : value, DateTimeOffset.UtcNow.AddHours(23));
     }
 
     public Task<PairingCode> Pair(CancellationToken cancellation = default) => Pair(CreateCode(), cancellation);
 
     public async Task<PairingCode> Pair(PairingCode pairing, CancellationToken cancellation = default)
     {
-        var code = settings.RelayURL == "https://relay-sandbox.example" ? pairing.Code[1..] : pairing.Code;
+        var code = settings.RelayURL == Activation.Sandbox ? pairing.Code[1..] : pairing.Code;
         var response = await Request("/v1/admin/pairing", HttpMethod.Post, new { codeHash = Hash(code), expiresAt = pairing.ExpiresAt.ToUnixTimeMilliseconds() }, cancellation);
         if (!response.GetProperty("ready").GetBoolean()) throw new InvalidDataException("The pairing code could not be confirmed. Try again.");
         return pairing;
@@ -45,7 +45,7 @@ public sealed class RelayAdmin(HttpClient client, Configuration configuration)
 
     public async Task Cancel(PairingCode pairing, CancellationToken cancellation = default)
     {
-        var code = settings.RelayURL == "https://relay-sandbox.example" ? pairing.Code[1..] : pairing.Code;
+        var code = settings.RelayURL == Activation.Sandbox ? pairing.Code[1..] : pairing.Code;
         var response = await Request("/v1/admin/pairing", HttpMethod.Delete, new { codeHash = Hash(code) }, cancellation);
         if (!response.GetProperty("revoked").GetBoolean()) throw new InvalidDataException("Cancellation could not be confirmed. Try again.");
     }
