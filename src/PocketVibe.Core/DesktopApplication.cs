@@ -1,3 +1,3 @@
 namespace PocketVibe.Core;
 
-public sealed record DesktopApplication(string Id, string Name, string Process);
+public sealed record DesktopApplication(string Id, string Name, string? Process);

@@ -170,11 +170,11 @@ public sealed class DesktopApplicationRestart : IDisposable
                     return;
                 }
             }
-            var cleanup = application.Inspect();
-            if (cleanup.Id != original.Id)
+            var afterStop = application.Inspect();
+            if (afterStop.Id != original.Id)
                 throw new InvalidOperationException("The desktop application changed during restart.");
             Phase("starting");
-            if (cleanup.Process is null)
+            if (afterStop.Process is null)
                 await application.Launch(original).ConfigureAwait(false);
             DesktopApplication? launched = null;
             for (var attempt = 0; attempt < 20; attempt++)
@@ -196,8 +196,8 @@ public sealed class DesktopApplicationRestart : IDisposable
                 lifetime.Token.ThrowIfCancellationRequested();
                 var current = application.Inspect();
                 if (current != launched) throw new InvalidOperationException("The desktop app exited or changed before reconnecting.");
-                var current_connection = connection();
-                if (current_connection is not null && current_connection != baseline)
+                var currentConnection = connection();
+                if (currentConnection is not null && currentConnection != baseline)
                 {
                     Phase("ready");
                     return;

@@ -3,9 +3,7 @@ using System.Text.Json;
 namespace PocketVibe.Core;
 
 public sealed record PairedPhone(Guid Id, string Name, long PairedAt, long LastSeenAt, bool Online, string? Transport = null) {
-    public string ShortID {
-        get { var value = Id.ToString("D"); return value[^8..]; }
-    }
+    public string ShortID => Id.ToString("D")[^8..];
     public string Presence(bool known) => !known ? "Status unavailable" : Online ? Transport switch { "lan" => "Online · Direct", "p2p" => "Online · P2P", "relay" => "Online · Relay", _ => "Online" } : "Offline";
     public static IReadOnlyList<PairedPhone>? ReadRoster(JsonElement value) {
         if (!value.TryGetProperty("phones", out var phones)) return null;

@@ -8,10 +8,6 @@ namespace PocketVibe.Core;
 
 public sealed class RelayAdmin(HttpClient client, Configuration configuration)
 {
-    private readonly HttpClient http = client;
-
-    private Configuration settings = configuration;
-
     public async Task<HostStatus> Status(CancellationToken cancellation = default)
     {
         var status = await Request("/v1/admin/status", HttpMethod.Get, null, cancellation);
@@ -30,14 +26,14 @@ public sealed class RelayAdmin(HttpClient client, Configuration configuration)
     {
         const string alphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
         var value = string.Concat(Enumerable.Range(0, 12).Select(_ => alphabet[RandomNumberGenerator.GetInt32(alphabet.Length)]));
-        return new(settings.RelayURL == Activation.Sandbox ? "S" + value : value, DateTimeOffset.UtcNow.AddHours(23));
+        return new(configuration.RelayURL == Activation.Sandbox ? "S" + value : value, DateTimeOffset.UtcNow.AddHours(23));
     }
 
     public Task<PairingCode> Pair(CancellationToken cancellation = default) => Pair(CreateCode(), cancellation);
 
     public async Task<PairingCode> Pair(PairingCode pairing, CancellationToken cancellation = default)
     {
-        var code = settings.RelayURL == Activation.Sandbox ? pairing.Code[1..] : pairing.Code;
+        var code = configuration.RelayURL == Activation.Sandbox ? pairing.Code[1..] : pairing.Code;
         var response = await Request("/v1/admin/pairing", HttpMethod.Post, new { codeHash = Hash(code), expiresAt = pairing.ExpiresAt.ToUnixTimeMilliseconds() }, cancellation);
         if (!response.GetProperty("ready").GetBoolean()) throw new InvalidDataException("The pairing code could not be confirmed. Try again.");
         return pairing;
@@ -45,20 +41,20 @@ public sealed class RelayAdmin(HttpClient client, Configuration configuration)
 
     public async Task Cancel(PairingCode pairing, CancellationToken cancellation = default)
     {
-        var code = settings.RelayURL == Activation.Sandbox ? pairing.Code[1..] : pairing.Code;
+        var code = configuration.RelayURL == Activation.Sandbox ? pairing.Code[1..] : pairing.Code;
         var response = await Request("/v1/admin/pairing", HttpMethod.Delete, new { codeHash = Hash(code) }, cancellation);
         if (!response.GetProperty("revoked").GetBoolean()) throw new InvalidDataException("Cancellation could not be confirmed. Try again.");
     }
 
     private async Task<JsonElement> Request(string path, HttpMethod method, object? body, CancellationToken cancellation)
     {
-        settings.Validate();
-        using var request = new HttpRequestMessage(method, settings.RelayURL + path);
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", settings.MacToken);
+        configuration.Validate();
+        using var request = new HttpRequestMessage(method, configuration.RelayURL + path);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", configuration.MacToken);
         if (body != null) request.Content = JsonContent.Create(body);
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
         deadline.CancelAfter(TimeSpan.FromSeconds(15));
-        using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, deadline.Token);
+        using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, deadline.Token);
         if (response.StatusCode != HttpStatusCode.OK)
         {
             var failure = response.StatusCode == HttpStatusCode.Unauthorized ? "This computer is no longer connected to your subscription. Check Subscription on your iPhone." : response.StatusCode == HttpStatusCode.Conflict ? "The connection changed. Refresh and try again." : response.StatusCode == HttpStatusCode.TooManyRequests ? "Too many requests. Wait a moment and try again." : "The connection service is unavailable. Try again shortly.";

@@ -21,7 +21,7 @@ public sealed class WindowsDesktopApplication : IDesktopApplicationControl
         foreach (var name in new[] { "ChatGPT", "Codex" })
             using (var process = Main(name))
                 if (process?.MainModule?.FileName is { } path) return seen = new(path, name, Identity(process));
-        return seen is null ? throw new InvalidOperationException("Open ChatGPT or Codex on this PC.") : seen = seen with { Process = null! };
+        return seen is null ? throw new InvalidOperationException("Open ChatGPT or Codex on this PC.") : seen = seen with { Process = null };
     }
 
     public void Quit(DesktopApplication application, bool force)

@@ -28,7 +28,7 @@ public static class UpdateJson
 }
 public sealed class WindowsUpdateBackend : UpdateManager, IWindowsUpdateBackend
 {
-    private SignedUpdateSource source = null!;
+    private readonly SignedUpdateSource source;
     private UpdateInfo? update;
     public WindowsUpdateBackend(SignedUpdateSource source, Velopack.Locators.IVelopackLocator? locator = null) : base(source, null, locator) => this.source = source;
 
@@ -56,7 +56,7 @@ public sealed class WindowsUpdateBackend : UpdateManager, IWindowsUpdateBackend
     public void Apply(WindowsRelease release)
     {
         if (source.Selected != release || update?.TargetFullRelease != release.Asset) throw new InvalidDataException("The update selection changed.");
-        WaitExitThenApplyUpdates(release.Asset, silent: true, restartArgs: default!);
+        WaitExitThenApplyUpdates(release.Asset, silent: true);
     }
 }
 /// <summary>A serialized transaction, conservative recovery state, and at-most-once replay cache.</summary>
@@ -87,8 +87,7 @@ public sealed class WindowsUpdateController : IDisposable
             if ((File.GetAttributes(journalPath) & FileAttributes.ReparsePoint) != 0) throw new IOException("Invalid update state path.");
             try
             {
-                var fileInfo = new FileInfo(journalPath);
-                if (fileInfo.Length > 262144) throw new InvalidDataException("Saved update state is too large.");
+                if (new FileInfo(journalPath).Length > 262144) throw new InvalidDataException("Saved update state is too large.");
                 var saved = JsonSerializer.Deserialize<UpdateJournal>(File.ReadAllBytes(journalPath), UpdateJson.Options) ?? throw new InvalidDataException("Saved update state is invalid.");
                 if (saved.State is null || saved.Receipts is null || saved.Receipts.Any(receipt => receipt?.Request?.Params is null || receipt.Reply is null)) throw new InvalidDataException("Saved update state is invalid.");
                 receipts.AddRange(saved.Receipts.TakeLast(32));
@@ -99,7 +98,6 @@ public sealed class WindowsUpdateController : IDisposable
                     state = state with { Phase = "failed", Error = "The previous update was interrupted. Check for updates to retry." };
                 if (state.Phase == "failed")
                 {
-                    target = saved.State.TargetBuild;
                     if (target is { } failed)
                         for (var i = 0; i < receipts.Count; i++)
                         {
@@ -202,8 +200,8 @@ public sealed class WindowsUpdateController : IDisposable
             {
                 if (disposed) return;
                 state = state with { Phase = "failed", TargetBuild = null, Progress = null, UpdatedAt = Now(), Error = "The Windows update could not finish. Check for updates to retry." };
-                var receipt = receipts.FindIndex(receipt => receipt.Request.Id == request.Id);
-                if (receipt >= 0) receipts[receipt] = receipts[receipt] with { Reply = receipts[receipt].Reply with { Data = state } };
+                var index = receipts.FindIndex(receipt => receipt.Request.Id == request.Id);
+                if (index >= 0) receipts[index] = receipts[index] with { Reply = receipts[index].Reply with { Data = state } };
                 try { Save(); } catch (Exception saveError) when (saveError is IOException or UnauthorizedAccessException) { }
             }
             Changed?.Invoke();

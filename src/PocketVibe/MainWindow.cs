@@ -226,8 +226,7 @@ public partial class MainWindow
         if (setup is null || setupBusy || quitting) return;
         if (setupPublished)
         {
-            var managed = companion.Status;
-            if (managed.Phones?.Count is > 0)
+            if (companion.Status.Phones?.Count is > 0)
             {
                 try { store.ClearSetup(); setup = null; SetupQR.Source = null; renderedSetup = null; Refresh(); }
                 catch (Exception error) { ErrorText.Text = SetupError(error); }
@@ -599,8 +598,7 @@ public partial class MainWindow
             var relay = new RelayAdmin(client, configuration);
             var code = cancel ? pairing! : relay.CreateCode() with { ExpiresAt = DateTimeOffset.UtcNow.AddMinutes(10) };
             var invitation = cancel ? this.replacement?.Invitation : DeviceInvitation.Create(configuration, store.Identity(), code);
-            var token = configuration.MacToken;
-            var replacement = new ReplacementPairing(token, code, Cancelling: true,
+            var replacement = new ReplacementPairing(configuration.MacToken, code, Cancelling: true,
                 companion.Status.Phones?.Select(phone => phone.Id).ToArray() ?? [], invitation);
             store.SaveReplacement(replacement);
             this.replacement = replacement;
