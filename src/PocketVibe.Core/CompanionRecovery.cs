@@ -47,13 +47,13 @@ public sealed class CompanionRecovery
     private int failures;
 }
 
-/// <summary>Which local GUI desktop is safe and needed for a requested item.</summary>
+/// <summary>What CompanionRecovery.Check asks of the Pocket Vibe Server process.</summary>
 public enum CompanionRecoveryAction
 {
-    /// <summary>The selected desktop is already visible.</summary>
+    /// <summary>Nothing: it is running and reporting, or its next start is not due.</summary>
     None,
-    /// <summary>The selected logged-in desktop is stopped, but no other GUI occupies the kiosk.</summary>
+    /// <summary>It is not running and its retry is due: start it again.</summary>
     Start,
-    /// <summary>Another GUI occupies the shared kiosk; stop only that one.</summary>
+    /// <summary>It has reported nothing for too long: end it, so that it starts again.</summary>
     Terminate
 }

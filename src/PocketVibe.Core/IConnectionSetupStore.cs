@@ -1,14 +1,13 @@
 namespace PocketVibe.Core;
-/// <summary>A Desktop endpoint
-/// joined without granting a remote issuing host control-plane access.</summary>
+/// <summary>Keeps, beside the pairing, the QR connection setup of this PC and the invitation it hands the iPhone.</summary>
 public interface IConnectionSetupStore : IPairingStore
 {
-    /// <summary>The atomic endpoint and pending relationship.</summary>
-    ConnectionSetupRecord LoadSetup();
-    /// <summary>Persists both records without exposing a mismatched snapshot.</summary>
+    /// <summary>The saved QR connection setup, or null when none is under way.</summary>
+    ConnectionSetupRecord? LoadSetup();
+    /// <summary>Saves the QR connection setup.</summary>
     void SaveSetup(ConnectionSetupRecord record);
-    /// <summary>Clears both records as one operation.</summary>
+    /// <summary>Removes the QR connection setup.</summary>
     void ClearSetup();
-    /// <summary>Persists only the exact bounded invitation capability granted to this Desktop.</summary>
+    /// <summary>Saves the invitation that the iPhone pairs with.</summary>
     void Invite(DeviceInvitation invitation);
 }

@@ -1,5 +1,5 @@
 namespace PocketVibe.Core;
-/// <summary>Supplies a consistent local resilience observation.</summary>
+/// <summary>Finds, quits and launches the ChatGPT or Codex desktop app.</summary>
 public interface IDesktopApplicationControl
 {
     DesktopApplication Inspect();

@@ -1,14 +1,14 @@
 namespace PocketVibe.Core;
 
-/// <summary>The shared pending-invite change plus an outstanding request signaled before its TCP response.</summary>
+/// <summary>Keeps this PC's pairing and the activation request under way.</summary>
 public interface IPairingStore
 {
-    /// <summary>The current bounded trust snapshot.</summary>
-    Configuration Load();
-    /// <summary>The current single-use request.</summary>
+    /// <summary>The saved pairing, or null when this PC is not paired.</summary>
+    Configuration? Load();
+    /// <summary>The saved activation request, or null when none is under way.</summary>
     Redemption? Pending();
-    /// <summary>Persists the device's one pending request.</summary>
+    /// <summary>Saves the activation request before it is sent, so that a retry reuses its ID.</summary>
     void SavePending(Redemption value);
-    /// <summary>Atomically replaces the device trust snapshot.</summary>
+    /// <summary>Saves the pairing.</summary>
     void Save(Configuration value);
 }

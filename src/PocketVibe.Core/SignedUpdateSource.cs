@@ -55,7 +55,7 @@ public sealed class SignedUpdateSource(HttpClient client, Uri manifest, string p
         return feed;
     }
 
-    public async Task<VelopackAssetFeed> GetReleaseFeed(IVelopackLogger logger, string appId, string channel, Guid? stagingId = null, VelopackAsset? latestLocalRelease = null)
+    public async Task<VelopackAssetFeed> GetReleaseFeed(IVelopackLogger logger, string? appId, string channel, Guid? stagingId = null, VelopackAsset? latestLocalRelease = null)
     {
         if (manifestAddress.Scheme != Uri.UriSchemeHttps || manifestAddress.UserInfo.Length != 0 ||
             appId != "PocketVibe" || ClientBuild is <= 0)
