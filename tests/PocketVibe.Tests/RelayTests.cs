@@ -2,7 +2,7 @@ using PocketVibe.Core;
 
 namespace PocketVibe.Tests;
 
-public class RelayJobsTests
+public class RelayTests
 {
     private readonly HttpClient client = Stubs.Client();
     private readonly SecureStore store = new(SecureStoreTests.Folder());
